@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using GTA;
 using GTA.Native;
 using NAudio.Wave;
+using Control = GTA.Control;
 
 public class Seatbelt : Script
 {
