@@ -83,9 +83,9 @@ public class Seatbelt : Script
     {
         Ped player = Game.Player.Character;
 
-        // Leaving the vehicle while buckled clears all belt and chime state, so the next entry
+        // Leaving the vehicle clears all belt and chime state, so the next entry
         // starts unbuckled with a full chime budget.
-        if (IsBuckled && !player.IsInVehicle() )
+        if (!player.IsInVehicle() )
         {
             ResetSeatbeltState();
         }

@@ -136,12 +136,15 @@ public class SeatbeltTests : IDisposable
     }
 
     [Fact]
-    public void LeavingWhileBuckledClearsBeltAndChime()
+    public void LeavingClearsBeltAndChime()
     {
-        Start();
+        Start("Chimes=1");
         Enter(VehicleKind.Car, 10); Key(); Run(1100); Key(); Run(1000); Key();
         player.CurrentVehicle = null; Run(100);
         Assert.False(Buckled || ExitBlocked);
+        Enter(VehicleKind.Car, 10);
+        Assert.Equal(1, Run(100));
+        player.CurrentVehicle = null; Run(3000);
         Enter(VehicleKind.Car, 10);
         Assert.Equal(1, Run(100));
         Key();
